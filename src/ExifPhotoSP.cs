@@ -556,6 +556,12 @@ namespace ExifPhotoSP
             exif.Add((byte)0x00);
          }
 
+         //次のIFDへのポインタ(無し)
+         exif.Add((byte)0x00);
+         exif.Add((byte)0x00);
+         exif.Add((byte)0x00);
+         exif.Add((byte)0x00);
+
          byteConverter = BitConverter.GetBytes(exif.Count - 8);
 
          byte_pointer = dic_data7;

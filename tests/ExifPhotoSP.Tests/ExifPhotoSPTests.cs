@@ -100,6 +100,12 @@ namespace ExifPhotoSP.Tests
          int segment = 4 + written[4] * 256 + written[5];
          Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF, 0xE1 }, written.Take(4));
          Assert.Equal(shot.Skip(2), written.Skip(segment));
+         // Exif IFD のエントリの後には次の IFD へのポインタ 0 が続く
+         int tiff = 12;
+         int ifd0 = tiff + BitConverter.ToInt32(written, tiff + 4);
+         int exifOffset = Enumerable.Range(0, BitConverter.ToInt16(written, ifd0)).Select(i => ifd0 + 2 + 12 * i).Single(e => BitConverter.ToUInt16(written, e) == 0x8769);
+         int exifIfd = tiff + BitConverter.ToInt32(written, exifOffset + 8);
+         Assert.Equal(0, BitConverter.ToInt32(written, exifIfd + 2 + 12 * BitConverter.ToInt16(written, exifIfd)));
          using (Image image = Image.FromFile(output))
          {
             Assert.Equal("SHARP\0", Encoding.ASCII.GetString(image.GetPropertyItem(0x010F).Value));
