@@ -244,9 +244,9 @@ namespace ExifPhotoSP
          fs2.WriteByte((byte)0xE1);
 
          //Exifを付加
-         string maker = "W-ZERO3 Exif Photo";
-         string datetime = "SHARP";
-         string softname = "W-ZERO3";
+         string description = "W-ZERO3 Exif Photo";
+         string maker = "SHARP";
+         string model = "W-ZERO3";
          ArrayList exif = new ArrayList();
 
          //Exifヘッダここから
@@ -275,8 +275,8 @@ namespace ExifPhotoSP
          exif.Add((byte)0x02);
          exif.Add((byte)0x0);
 
-         byte[] makerB = Encoding.ASCII.GetBytes(maker);
-         byte[] byteConverter = BitConverter.GetBytes((int)makerB.Length + 1);
+         byte[] descriptionB = Encoding.ASCII.GetBytes(description);
+         byte[] byteConverter = BitConverter.GetBytes((int)descriptionB.Length + 1);
 
          foreach (byte b in byteConverter)
          {
@@ -294,8 +294,8 @@ namespace ExifPhotoSP
          exif.Add((byte)0x02);
          exif.Add((byte)0x00);
 
-         byte[] datetimeB = Encoding.ASCII.GetBytes(datetime);
-         byteConverter = BitConverter.GetBytes((int)datetimeB.Length + 1);
+         byte[] makerB = Encoding.ASCII.GetBytes(maker);
+         byteConverter = BitConverter.GetBytes((int)makerB.Length + 1);
 
          foreach (byte b in byteConverter)
          {
@@ -313,8 +313,8 @@ namespace ExifPhotoSP
          exif.Add((byte)0x02);
          exif.Add((byte)0x00);
 
-         byte[] softnameB = Encoding.ASCII.GetBytes(softname);
-         byteConverter = BitConverter.GetBytes((int)softnameB.Length + 1);
+         byte[] modelB = Encoding.ASCII.GetBytes(model);
+         byteConverter = BitConverter.GetBytes((int)modelB.Length + 1);
 
          foreach (byte b in byteConverter)
          {
@@ -331,9 +331,9 @@ namespace ExifPhotoSP
          exif.Add((byte)0x02);
          exif.Add((byte)0x00);
 
-         byte[] modernames = Encoding.ASCII.GetBytes("Example Studio0.4");
+         byte[] softwareB = Encoding.ASCII.GetBytes("Example Studio0.4");
 
-         byteConverter = BitConverter.GetBytes((int)modernames.Length + 1);
+         byteConverter = BitConverter.GetBytes((int)softwareB.Length + 1);
 
          foreach (byte b in byteConverter)
          {
@@ -399,7 +399,7 @@ namespace ExifPhotoSP
             byte_pointer++;
          }
 
-         foreach (byte b in makerB)
+         foreach (byte b in descriptionB)
          {
             exif.Add(b);
          }
@@ -416,7 +416,7 @@ namespace ExifPhotoSP
             byte_pointer++;
          }
 
-         foreach (byte b in datetimeB)
+         foreach (byte b in makerB)
          {
             exif.Add(b);
          }
@@ -433,7 +433,7 @@ namespace ExifPhotoSP
             byte_pointer++;
          }
 
-         foreach (byte b in softnameB)
+         foreach (byte b in modelB)
          {
             exif.Add(b);
          }
@@ -467,7 +467,7 @@ namespace ExifPhotoSP
             byte_pointer++;
          }
 
-         foreach (byte b in modernames)
+         foreach (byte b in softwareB)
          {
             exif.Add(b);
          }
@@ -485,7 +485,7 @@ namespace ExifPhotoSP
          }
 
          //exif2
-         string h1 = "この写真は、ExifPhotoSP(by Example Studio)を使用して作成されました";
+         string userComment = "この写真は、ExifPhotoSP(by Example Studio)を使用して作成されました";
 
          exif.Add((byte)0x04);
          exif.Add((byte)0x00);
@@ -535,13 +535,13 @@ namespace ExifPhotoSP
          exif.Add((byte)0x31);
          exif.Add((byte)0x30);
 
-         if (h1.Length != 0)
+         if (userComment.Length != 0)
          {
             exif.Add((byte)0x86);//0x9286
             exif.Add((byte)0x92);
             exif.Add((byte)0x07);
             exif.Add((byte)0x00);
-            byte[] a = Encoding.Default.GetBytes(h1);
+            byte[] a = Encoding.Default.GetBytes(userComment);
             byteConverter = BitConverter.GetBytes((int)a.Length + 1 + 8);
 
             foreach (byte b in byteConverter)
@@ -596,7 +596,7 @@ namespace ExifPhotoSP
 
          exif.Add((byte)0x00);
 
-         if (h1.Length != 0)
+         if (userComment.Length != 0)
          {
             byteConverter = BitConverter.GetBytes(exif.Count - 8);
 
@@ -615,7 +615,7 @@ namespace ExifPhotoSP
             exif.Add((byte)0x00);
             exif.Add((byte)0x00);
             exif.Add((byte)0x00);
-            byte[] d = Encoding.Default.GetBytes(h1);
+            byte[] d = Encoding.Default.GetBytes(userComment);
             foreach (byte b in d)
             {
                exif.Add(b);
