@@ -122,7 +122,7 @@ namespace ExifPhotoSP
          this.Text = "ExifPhotoSP";
          this.ResumeLayout(false);
       }
-      #endregion///
+      #endregion
 
       private void StartCamera_Click(object sender, System.EventArgs e)
       {
@@ -192,12 +192,12 @@ namespace ExifPhotoSP
                while (true)
                {
                   byte bindata = rbin.ReadByte();
-                  if (count == 0 && bindata != (byte)0xFF)
+                  if (count == 0 && bindata != 0xFF)
                   {
                      exifExist++;
                      throw new Exception("画像ファイルが不正です");
                   }
-                  if (count == 1 && bindata != (byte)0xD8)
+                  if (count == 1 && bindata != 0xD8)
                   {
                      exifExist++;
                      throw new Exception("画像ファイルが不正です");
@@ -240,8 +240,8 @@ namespace ExifPhotoSP
       private void AddExif(FileStream fs2, DateTime satsuDate)
       {
          //Jpegヘッダ
-         fs2.WriteByte((byte)0xFF);
-         fs2.WriteByte((byte)0xE1);
+         fs2.WriteByte(0xFF);
+         fs2.WriteByte(0xE1);
 
          //Exifを付加
          string description = "W-ZERO3 Exif Photo";
@@ -276,7 +276,7 @@ namespace ExifPhotoSP
          exif.Add((byte)0x0);
 
          byte[] descriptionB = Encoding.ASCII.GetBytes(description);
-         byte[] byteConverter = BitConverter.GetBytes((int)descriptionB.Length + 1);
+         byte[] byteConverter = BitConverter.GetBytes(descriptionB.Length + 1);
 
          foreach (byte b in byteConverter)
          {
@@ -295,7 +295,7 @@ namespace ExifPhotoSP
          exif.Add((byte)0x00);
 
          byte[] makerB = Encoding.ASCII.GetBytes(maker);
-         byteConverter = BitConverter.GetBytes((int)makerB.Length + 1);
+         byteConverter = BitConverter.GetBytes(makerB.Length + 1);
 
          foreach (byte b in byteConverter)
          {
@@ -314,7 +314,7 @@ namespace ExifPhotoSP
          exif.Add((byte)0x00);
 
          byte[] modelB = Encoding.ASCII.GetBytes(model);
-         byteConverter = BitConverter.GetBytes((int)modelB.Length + 1);
+         byteConverter = BitConverter.GetBytes(modelB.Length + 1);
 
          foreach (byte b in byteConverter)
          {
@@ -333,7 +333,7 @@ namespace ExifPhotoSP
 
          byte[] softwareB = Encoding.ASCII.GetBytes("Example Studio0.4");
 
-         byteConverter = BitConverter.GetBytes((int)softwareB.Length + 1);
+         byteConverter = BitConverter.GetBytes(softwareB.Length + 1);
 
          foreach (byte b in byteConverter)
          {
@@ -347,8 +347,7 @@ namespace ExifPhotoSP
          exif.Add((byte)0x00);
 
 
-         string h3 = satsuDate.ToString("yyyy:MM:dd HH:mm:ss");
-         byte[] datetime_b = Encoding.ASCII.GetBytes(h3);//撮影日時
+         byte[] datetime_b = Encoding.ASCII.GetBytes(satsuDate.ToString("yyyy:MM:dd HH:mm:ss"));//撮影日時
 
          exif.Add((byte)0x32);
          exif.Add((byte)0x01);
@@ -542,7 +541,7 @@ namespace ExifPhotoSP
             exif.Add((byte)0x07);
             exif.Add((byte)0x00);
             byte[] a = Encoding.Default.GetBytes(userComment);
-            byteConverter = BitConverter.GetBytes((int)a.Length + 1 + 8);
+            byteConverter = BitConverter.GetBytes(a.Length + 1 + 8);
 
             foreach (byte b in byteConverter)
             {
