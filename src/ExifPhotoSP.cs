@@ -184,7 +184,6 @@ namespace ExifPhotoSP
                StartCamera.Enabled = true;
                return;
             }
-            int exifExist = 0;
             int count = 0;
 
             try
@@ -194,12 +193,10 @@ namespace ExifPhotoSP
                   byte bindata = rbin.ReadByte();
                   if (count == 0 && bindata != 0xFF)
                   {
-                     exifExist++;
                      throw new Exception("画像ファイルが不正です");
                   }
                   if (count == 1 && bindata != 0xD8)
                   {
-                     exifExist++;
                      throw new Exception("画像ファイルが不正です");
                   }
                   if (count == 2)
